@@ -378,9 +378,15 @@ namespace Obtanix.Xcp
                     }
                     SendGetIdentification();
                 }
-                else
+                else if (_sidDocument == null)
                 {
                     SidDocument = new NullSidDocument(_applicationId);
+                }
+                else
+                {
+                    // A reconnect keeps the document it has and runs security again, as the SID
+                    // path does.
+                    EstablishSecurity();
                 }
             }
             catch (Exception e)

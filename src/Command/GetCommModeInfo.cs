@@ -41,9 +41,8 @@ namespace Obtanix.Xcp.Command
             _maximumBlockSize = argStream.ReadUInt8();
 
 
-            // The device gives the time in units of 0.1 ms. Integer division truncates, so a byte
-            // of 25 yields 2 ms.
-            _minimumSeperationTime = TimeSpan.FromMilliseconds(argStream.ReadUInt8() / 10);
+            // The device gives the time in units of 0.1 ms, so a byte of 25 yields 2.5 ms.
+            _minimumSeperationTime = TimeSpan.FromMilliseconds(argStream.ReadUInt8() / 10.0);
             base.ReadReplyArguments(transportChannel, argStream);
         }
     }

@@ -47,6 +47,7 @@ namespace Obtanix.Xcp.Operation
         private void SendFirstGetSeed()
         {
             _currentState = State.WaitForGetSeed;
+            _seed = null;
             _getSeed = new GetSeed(_resource, GetSeed.GetSeedMode.FirstPart, ApplicationProtocolConfiguration);
             Send(_getSeed);
         }
@@ -94,8 +95,7 @@ namespace Obtanix.Xcp.Operation
         }
 
         /// <summary>
-        /// A retry starts again with the first part, but bytes already copied stay in the seed
-        /// stream.
+        /// A retry starts again with the first part and drops the bytes already copied.
         /// </summary>
         protected override void ContinueAfterTimeOut()
         {

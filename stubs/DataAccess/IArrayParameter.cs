@@ -1,0 +1,8 @@
+// Stand-in for the host framework's array parameter (Obtanix.DataAccess).
+namespace Obtanix.DataAccess
+{
+    public interface IArrayParameter
+    {
+        IArrayParameterValueCache ValueCache { get; }
+    }
+}

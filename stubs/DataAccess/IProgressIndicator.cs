@@ -1,0 +1,7 @@
+// Stand-in for the host framework's progress indicator (Obtanix.DataAccess).
+namespace Obtanix.DataAccess
+{
+    public interface IProgressIndicator
+    {
+    }
+}

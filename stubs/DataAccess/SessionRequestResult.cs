@@ -1,0 +1,8 @@
+// Stand-in for the host framework's session request result (Obtanix.DataAccess).
+namespace Obtanix.DataAccess
+{
+    public enum SessionRequestResult
+    {
+        NotSupported
+    }
+}

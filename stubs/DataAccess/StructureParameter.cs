@@ -1,0 +1,7 @@
+// Stand-in for the host framework's structure parameter (Obtanix.DataAccess).
+namespace Obtanix.DataAccess
+{
+    public class StructureParameter
+    {
+    }
+}
