@@ -56,9 +56,12 @@ namespace Obtanix.Xcp
             return KeyOrThrow(result, key, keyLength);
         }
 
+        /// <summary>
+        /// A library that cannot check passwords takes none.
+        /// </summary>
         public bool IsValidPassword(string password)
         {
-            return GetExport<IsValidPasswordFunction>("XCP_IsValidPassword")(password) != 0;
+            return HasExport("XCP_IsValidPassword") && GetExport<IsValidPasswordFunction>("XCP_IsValidPassword")(password) != 0;
         }
 
         private bool HasExport(string name)

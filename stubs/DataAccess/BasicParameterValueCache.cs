@@ -37,8 +37,11 @@ namespace Obtanix.DataAccess
 
         public abstract void AbortReadRequest();
 
+        /// <summary>One write at a time: a second one before the first has finished throws.</summary>
         public void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, int priority)
         {
+            if (IsWriting)
+                throw new InvalidOperationException("A write is still pending");
             _writeFinished = writeFinished;
             BeginWrite(value, priority);
         }
