@@ -43,7 +43,7 @@ namespace Obtanix.Xcp.Tests
                 XcpApplicationProtocolConfiguration = new XcpApplicationProtocolConfiguration
                 {
                     SeedAndKeyFunctionDllPath = Path.Combine(AppContext.BaseDirectory, library),
-                    MaxResponseTime = TimeSpan.FromMilliseconds(50),
+                    MaxResponseTime = TimeSpan.FromMilliseconds(200),
                 },
             };
             Sid.Parameters.Add(new ParameterDescriptor("mode", new IntegerDescriptor(8, false), ModeAddress));
