@@ -118,10 +118,12 @@ namespace Obtanix.Xcp
             IsDisposed = true;
             CommunicationFailed = null;
             _waitingOperations.Clear();
-            if (_executingOperation != null)
+            // Aborting may end the operation at once, which clears the field.
+            var executingOperation = _executingOperation;
+            if (executingOperation != null)
             {
-                _executingOperation.Abort();
-                _executingOperation.Dispose();
+                executingOperation.Abort();
+                executingOperation.Dispose();
             }
             _reader.Dispose();
         }

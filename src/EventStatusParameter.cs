@@ -190,6 +190,11 @@ namespace Obtanix.Xcp
 		/// </summary>
 		private void EventsUpdated(XcpOperation readOperation)
 		{
+			// Null means the read was aborted; the stale result is dropped.
+			if (_readOperation == null)
+			{
+				return;
+			}
 			if (!HasStatusChangedListeners)
 			{
 				Values.Clear();
@@ -211,6 +216,8 @@ namespace Obtanix.Xcp
 				System.Diagnostics.Trace.WriteLine(GetType() + " " + Descriptor.Name + " ReadArray failed.", "XCP");
 				_readOperation = null;
 				Values.Clear();
+				// The counter is already taken, so the next update reads the list as the first does.
+				IsInitialRead = true;
 			}
 		}
 

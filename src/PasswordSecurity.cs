@@ -94,8 +94,8 @@ namespace Obtanix.Xcp
 		{
 			_loginOutSucceeded = loginSucceeded;
 			_loginOutFailed = loginFailed;
-			// Replays the last successful operation. On success LoginSucceeded copies the pending
-			// operation, which is the last one only if no other login has started since.
+			// Replays the last successful operation, which LoginSucceeded keeps as the last one.
+			_pendingLoginOperation = _lastLoginOperation;
 			_lastLoginOperation.Login(LoginSucceeded, SignalLoginFailed);
 		}
 

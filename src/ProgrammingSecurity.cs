@@ -23,8 +23,7 @@ namespace Obtanix.Xcp
 		/// <param name="initialized">Action to perform when security is reset from the device.</param>
 		internal override void ReInitialize(Action<ISecurity, bool> initialized, Action<string> initializationFailure)
 		{
-			// The initialized callback is not subscribed again, so only handlers added earlier are
-			// notified.
+			SecurityInitialized += initialized;
 			SendGetStatus(initializationFailure);
 		}
 

@@ -67,10 +67,11 @@ namespace Obtanix.Xcp
 		/// <param name="failure">Callback when failed to query device</param>
 		public virtual void GetIsProgrammingProtected(Action<bool> programmingProtected, Action<string> failure)
 		{
-			// The first call only sends the status query. The result is not delivered here;
-			// subclasses deliver it through GetStatusSucceeded. Later calls answer from the cached
-			// status and do not query the device again.
-			if (_getStatus == null)
+			// A call that finds no answered status, and none on its way, only sends the status
+			// query. The result is not delivered here; subclasses deliver it through
+			// GetStatusSucceeded. Later calls answer from the cached status and do not query the
+			// device again.
+			if (_getStatus == null || !_getStatus.FinishedReading && _currentState != State.WaitForGetStatusReply)
 			{
 				SendGetStatus(failure);
 				return;
@@ -312,13 +313,14 @@ namespace Obtanix.Xcp
 		/// <param name="failure">A description of the error.</param>
 		public void SignalFailed(string failure)
 		{
-			// The failure callback runs once and is then cleared, so a second failure is not
-			// reported to the same caller.
+			// The failure callback is cleared before it runs, so a second failure is not reported
+			// to the same caller, and a query that the callback sends again keeps its own.
 			_currentState = State.Failed;
 			if (_getStatusFailed != null)
 			{
-				_getStatusFailed(failure);
+				var getStatusFailed = _getStatusFailed;
 				_getStatusFailed = null;
+				getStatusFailed(failure);
 			}
 		}
 

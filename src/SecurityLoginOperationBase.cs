@@ -138,9 +138,7 @@ namespace Obtanix.Xcp
 				SignalFailed(GetErrorOnUnlockResourceFailure(_unlockingResource));
 				return;
 			}
-			// Called directly, with no null check, so a Dispose before completion would throw
-			// here.
-			_loginSucceeded();
+			SignalSucceeded();
 		}
 
 		protected void UnlockResource(Resource resource, Action unlockFinished, Action<string> unlockFailed)

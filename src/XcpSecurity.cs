@@ -28,8 +28,9 @@ namespace Obtanix.Xcp
         internal override void ReInitialize(Action<ISecurity, bool> initialized,
             Action<string> initializationFailure)
         {
-            // After a reconnect the protection status is read again, and failures go to the new
-            // handler.
+            // After a reconnect the protection status is read again, and success and failures go
+            // to the new handlers.
+            SecurityInitialized += initialized;
             _initializationFailed = initializationFailure;
 
             SendGetStatus(initializationFailure);

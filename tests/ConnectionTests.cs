@@ -41,9 +41,9 @@ namespace Obtanix.Xcp.Tests
             {
                 var finished = new List<string>();
                 var answered = rig.Device.Requests.Length;
+                var connection = ((Session)rig.Session).Connection;
                 rig.Loop.Invoke(() =>
                 {
-                    var connection = ((Session)rig.Session).Connection;
                     var running = GetStatus(rig, finished, "running");
                     var waiting = GetStatus(rig, finished, "waiting");
                     connection.Execute(running);
@@ -57,6 +57,21 @@ namespace Obtanix.Xcp.Tests
                 // The running request still got its answer before the next one was sent.
                 Assert.Equal(new[] { "next" }, finished);
                 Assert.Equal(new byte[] { 0xFD, 0xFD }, rig.RequestsSince(answered));
+
+                // One that waits out a busy error has nothing in flight and ends at its abort.
+                rig.Sid.XcpApplicationProtocolConfiguration.MinBusyDelay = System.TimeSpan.FromSeconds(5);
+                rig.Bus.InterceptNext(request => request[0] == 0xFD, new byte[] { 0xFE, 0x10 });
+                var busy = GetStatus(rig, finished, "busy");
+                rig.Loop.Invoke(() =>
+                {
+                    connection.Execute(busy);
+                    connection.Execute(GetStatus(rig, finished, "after busy"));
+                });
+                // The error passes the transport channel, then the reader: one posted call each.
+                rig.Loop.Invoke(() => { });
+                rig.Loop.Invoke(() => connection.Abort(busy));
+                rig.WaitUntilIdle();
+                Assert.Equal(new[] { "next", "after busy" }, finished);
             }
         }
 

@@ -80,6 +80,10 @@ namespace Obtanix.Xcp.Tests
             using (var rig = new Rig().Start())
             {
                 var events = Events(rig);
+                // An array read that failed is made again at the next update, though the counter stayed.
+                rig.Bus.InterceptNext(request => request[0] == 0xF5 && request[1] == 3 * XcpSlave.EventSize, new byte[] { 0xFE, 0x22 });
+                rig.Loop.Invoke(() => { events.StatusChanged += e => { }; events.UpdateValue(); });
+                rig.WaitUntilIdle();
                 Listed(rig, events, events.UpdateValue);
                 Assert.Equal(3, events.Values.Count);
 

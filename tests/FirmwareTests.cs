@@ -57,6 +57,9 @@ namespace Obtanix.Xcp.Tests
             {
                 var states = new List<string>();
                 var written = new List<int>();
+                // A status query that failed is asked again at the next load.
+                rig.Bus.InterceptNext(request => request[0] == 0xFD, new byte[] { 0xFE, 0x20 });
+                Assert.Equal("failed: GetStatus for Xcp Security failed.", Load(rig, Image(), states, written));
                 var answered = rig.Device.Requests.Length;
 
                 Assert.Equal("finished", Load(rig, Image(), states, written));

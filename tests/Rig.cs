@@ -24,6 +24,7 @@ namespace Obtanix.Xcp.Tests
 
         public readonly MessageLoop Loop = new MessageLoop();
         public readonly XcpSlave Device = new XcpSlave(0x7E0, 0x7E8);
+        public readonly InterceptingChannel Bus;
         public readonly ApplicationProtocolFactory Factory;
         public readonly SidDocument Sid;
         public readonly BlockingCollection<string> SessionEvents = new BlockingCollection<string>();
@@ -32,6 +33,7 @@ namespace Obtanix.Xcp.Tests
         public Rig(string library = "libseedkey_password.so")
         {
             Factory = new ApplicationProtocolFactory(Loop);
+            Bus = new InterceptingChannel(Device);
             var int16 = new IntegerDescriptor(16, true);
             var int32 = new IntegerDescriptor(32, true);
             Sid = new SidDocument
@@ -56,7 +58,7 @@ namespace Obtanix.Xcp.Tests
         public Rig Start(bool interfaceDescriptionRequired = true)
         {
             var properties = new XcpProtocolProperties(new XcpProtocolProperties.DeviceIdentifier(Device.CommandId, Device.ResponseId));
-            Loop.Invoke(() => Factory.BuildSessions(Device, properties, interfaceDescriptionRequired, e => SessionEvents.Add("failed"), session =>
+            Loop.Invoke(() => Factory.BuildSessions(Bus, properties, interfaceDescriptionRequired, e => SessionEvents.Add("failed"), session =>
             {
                 Session = session;
                 session.SidRequested += s => { SessionEvents.Add("sid requested"); s.SidDocument = Sid; };

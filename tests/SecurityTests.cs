@@ -116,6 +116,11 @@ namespace Obtanix.Xcp.Tests
                 Assert.Equal("ok", Run(rig, (s, ok, failed) => s.LogIn(Operation(rig, 1, "calibrate"), ok, failed)));
                 Assert.Equal(2, rig.RequestsSince(answered).Count(r => r == 0xF8));
                 Assert.True(Write(rig, Table(rig), 31));
+
+                // A time-out in the second part starts again from the first, keeping none of the old seed.
+                Assert.Equal("ok", Run(rig, (s, ok, failed) => s.LogOut(ok, failed)));
+                rig.Bus.InterceptNext(request => request[0] == 0xF8 && request[1] == 0x01);
+                Assert.Equal("ok", Run(rig, (s, ok, failed) => s.LogIn(Operation(rig, 1, "calibrate"), ok, failed)));
             }
         }
 
@@ -127,6 +132,9 @@ namespace Obtanix.Xcp.Tests
                 Assert.Equal(PasswordFailure, Run(rig, (s, ok, failed) => s.LogIn(Operation(rig, 1, "develop"), ok, failed)));
                 Assert.Equal("No credentials for session's SID Specification",
                     Run(rig, (s, ok, failed) => s.LogIn(Credentials(rig, "DEMO_ECU 2.0", 1, "calibrate"), ok, failed)));
+                Assert.False(OnLoop(rig, () => rig.Session.Security.AuthorizedAt(1)));
+                // ReLogin replays the last login that succeeded, not the one that failed.
+                Assert.Equal("ok", Run(rig, (s, ok, failed) => s.ReLogin(ok, failed)));
                 Assert.False(OnLoop(rig, () => rig.Session.Security.AuthorizedAt(1)));
                 Assert.False(Write(rig, Table(rig), 41));
             }

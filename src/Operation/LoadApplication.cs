@@ -144,6 +144,8 @@ namespace Obtanix.Xcp.Operation
                     break;
                 case State.WaitForProgram:
                     SignalLoadProgress();
+                    // The next chunk starts after this one.
+                    _currentProgramAddress += (uint)_currentProgramData.Length;
                     _currentDataArrayIndex++;
 
                     if (_currentDataArrayIndex >= _writeArrays.Count)
@@ -173,7 +175,7 @@ namespace Obtanix.Xcp.Operation
 
             _remainingDataLength = _currentProgramData.Length;
 
-            _program = new Program(GetNextData(), _remainingDataLength, _address, ApplicationProtocolConfiguration);
+            _program = new Program(GetNextData(), _remainingDataLength, _currentProgramAddress, ApplicationProtocolConfiguration);
             _currentState = State.WaitForProgram;
             _remainingDataLength = _currentDataLength;
             // Flags the command as the block's last only when no bytes of the chunk remain.
@@ -196,10 +198,10 @@ namespace Obtanix.Xcp.Operation
                 return;
             }
 
-            // Moves the address forward by the bytes of this chunk already consumed.
-            _currentProgramAddress = (uint)(_currentProgramAddress + _currentProgramData.Length - _currentDataLength);
+            // Moves the chunk's address forward by the bytes of this chunk already consumed.
+            var address = (uint)(_currentProgramAddress + _currentProgramData.Length - _currentDataLength);
 
-            var nextCommand = new ProgramNext(GetNextData(), _remainingDataLength, _currentProgramAddress,
+            var nextCommand = new ProgramNext(GetNextData(), _remainingDataLength, address,
                                                 ApplicationProtocolConfiguration);
 
             _remainingDataLength = _currentDataLength;
@@ -238,6 +240,7 @@ namespace Obtanix.Xcp.Operation
         protected override void ContinueAfterTimeOut()
         {
             _currentDataArrayIndex = 0;
+            _currentProgramAddress = _address;
             SendSetMta();
         }
 

@@ -156,6 +156,8 @@ namespace Obtanix.Xcp.Operation
                     break;
                 case State.WaitForDownload:
                     SignalLoadProgress();
+                    // The next chunk starts after this one.
+                    _currentSoftbootAddress += (uint)_currentSoftbootData.Length;
                     _currentDataArrayIndex++;
 
                     if (_currentDataArrayIndex >= _writeArrays.Count)
@@ -197,7 +199,7 @@ namespace Obtanix.Xcp.Operation
             _currentDataLength = _currentSoftbootData.Length;
 
             _remainingDataLength = _currentSoftbootData.Length;
-            _download = new Download(GetNextData(), _remainingDataLength, _address, ApplicationProtocolConfiguration);
+            _download = new Download(GetNextData(), _remainingDataLength, _currentSoftbootAddress, ApplicationProtocolConfiguration);
             _currentState = State.WaitForDownload;
             _remainingDataLength = _currentDataLength;
             // The second argument is true only when this command emptied the chunk, marking the
@@ -221,10 +223,10 @@ namespace Obtanix.Xcp.Operation
                 return;
             }
 
-            // Advances the address by the bytes already taken from the chunk.
-            _currentSoftbootAddress = (uint)(_currentSoftbootAddress + _currentSoftbootData.Length - _currentDataLength);
+            // Advances the chunk's address by the bytes already taken from the chunk.
+            var address = (uint)(_currentSoftbootAddress + _currentSoftbootData.Length - _currentDataLength);
 
-            var nextCommand = new DownloadNext(GetNextData(), _remainingDataLength, _currentSoftbootAddress,
+            var nextCommand = new DownloadNext(GetNextData(), _remainingDataLength, address,
                                                 ApplicationProtocolConfiguration);
 
             _remainingDataLength = _currentDataLength;
@@ -264,6 +266,7 @@ namespace Obtanix.Xcp.Operation
         protected override void ContinueAfterTimeOut()
         {
             _currentDataArrayIndex = 0;
+            _currentSoftbootAddress = _address;
             SendSetMta();
         }
 

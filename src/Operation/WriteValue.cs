@@ -206,8 +206,9 @@ namespace Obtanix.Xcp.Operation
 					SendNextDownload();
 					break;
 				case State.WaitForDownload:
-					// A finished Download means the chunk is complete; the stream is rewound for
-					// later use once all chunks are done.
+					// A finished Download means the chunk is complete, so the next one starts after
+					// it; the stream is rewound for later use once all chunks are done.
+					_currentDownloadAddress += (uint) _currentWriteData.Length;
 					++_currentWriteArrayIndex;
 
 					if( _currentWriteArrayIndex >= _writeArrays.Count )
@@ -242,7 +243,7 @@ namespace Obtanix.Xcp.Operation
 
 			// The Download is told the whole chunk length, while GetNextData only takes what fits
 			// in one request and lowers _currentWriteLength.
-			_download = new Download( GetNextData(), _remainingDataLength, _address, ApplicationProtocolConfiguration );
+			_download = new Download( GetNextData(), _remainingDataLength, _currentDownloadAddress, ApplicationProtocolConfiguration );
 
 			_currentState = State.WaitForDownload;
 			// Afterwards _remainingDataLength is what is still unsent of the chunk; the second
@@ -271,9 +272,9 @@ namespace Obtanix.Xcp.Operation
 				return;
 			}
 
-			// Adds the bytes of the chunk sent so far to the download address.
-			_currentDownloadAddress += (uint) ( _currentWriteData.Length - _currentWriteLength );
-			var downloadNext = new DownloadNext( GetNextData(), _remainingDataLength, _currentDownloadAddress, ApplicationProtocolConfiguration );
+			// Adds the bytes of the chunk sent so far to the chunk's address.
+			var address = _currentDownloadAddress + (uint) ( _currentWriteData.Length - _currentWriteLength );
+			var downloadNext = new DownloadNext( GetNextData(), _remainingDataLength, address, ApplicationProtocolConfiguration );
 
 			_remainingDataLength = _currentWriteLength;
 			Send( downloadNext, _remainingDataLength <= 0 );
@@ -319,11 +320,15 @@ namespace Obtanix.Xcp.Operation
 		}
 
 		/// <summary>
-		/// A timeout restarts the whole write from the first chunk instead of resuming.
+		/// A timeout restarts the whole write from the first byte of the first chunk, at the first
+		/// address, instead of resuming.
 		/// </summary>
 		protected override void ContinueAfterTimeOut()
 		{
 			_currentWriteArrayIndex = 0;
+			_currentWriteData = _writeArrays[ _currentWriteArrayIndex ];
+			_currentWriteLength = _currentWriteData.Length;
+			_currentDownloadAddress = _address;
 			SendFirstCommand();
 		}
 

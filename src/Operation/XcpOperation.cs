@@ -147,13 +147,17 @@ namespace Obtanix.Xcp.Operation
 
         /// <summary>
         /// Abort drops only the caller's callback. The execution callback and the response timer
-        /// are left alone, so the transport is still told when the operation ends.
+        /// are left alone, so the transport is still told when the operation ends. An operation
+        /// that waits out a busy error has nothing in flight, so it ends at once.
         /// </summary>
         public virtual void Abort()
         {
             _finished = null;
             if (_busyErrorTimer.Enabled)
+            {
                 _busyErrorTimer.Stop();
+                SignalFinished(false);
+            }
         }
 
         public void Execute(ITransportChannel transportChannel, Reader reader,
