@@ -102,8 +102,8 @@ namespace Obtanix.Xcp
         {
             if (_session != null)
             {
-                _session.Aborted -= new Action<Obtanix.DataAccess.ISession>(SessionAborted);
-                _session.Reconnecting -= new Action<Obtanix.DataAccess.ISession>(SessionReconnecting);
+                _session.Aborted -= SessionAborted;
+                _session.Reconnecting -= SessionReconnecting;
             }
         }
 
@@ -115,16 +115,16 @@ namespace Obtanix.Xcp
         {
             RemoveSessionListeners();
             _session = session;
-            _session.Reconnecting += new Action<Obtanix.DataAccess.ISession>(SessionReconnecting);
-            _session.Aborted += new Action<Obtanix.DataAccess.ISession>(SessionAborted);
+            _session.Reconnecting += SessionReconnecting;
+            _session.Aborted += SessionAborted;
         }
 
-        void SessionReconnecting(Obtanix.DataAccess.ISession session)
+        void SessionReconnecting(ISession session)
         {
             NotifyConnectionLost();
         }
 
-        void SessionAborted(Obtanix.DataAccess.ISession session)
+        void SessionAborted(ISession session)
         {
             NotifyConnectionLost();
         }
@@ -173,7 +173,7 @@ namespace Obtanix.Xcp
             _session.Connection.Execute(getPlatformId);
         }
 
-        private void GetPlatformIdReceived(Operation.XcpOperation getPlatformId)
+        private void GetPlatformIdReceived(XcpOperation getPlatformId)
         {
             VerifyCurrentStateIs(State.WaitForGetPlatformIdReply);
             if (!getPlatformId.DidSucceed)
@@ -200,9 +200,8 @@ namespace Obtanix.Xcp
             _clearCachedDeviceNetworkId = clearCachedDeviceNetworkId;
             _requestSecurityLogIn = requestSecurityLogIn;
 
-            // Casting to object forces a reference comparison in case the Security type overloads
-            // "==". With no security object, programming is treated as unprotected.
-            if ((object)_session.Security != null)
+            // With no security object, programming is treated as unprotected.
+            if (_session.Security != null)
                 _session.Security.GetIsProgrammingProtected(ProgrammingProtected, SignalFailed);
             else
                 _firmware.Load(this);
@@ -408,9 +407,8 @@ namespace Obtanix.Xcp
         {
             RemoveSessionListeners();
             _session = null;
-            // Reference comparison, as above. Disconnect is only requested while the network still
-            // has open sessions.
-            if ((object)_network != null)
+            // Disconnect is only requested while the network still has open sessions.
+            if (_network != null)
                 if (_network.Sessions.Length > 0)
                     _network.Disconnect();
         }

@@ -26,7 +26,7 @@ namespace Obtanix.Xcp
 			: base(session)
 		{
 			_session = session;
-			_session.Disposed += new Action<ISession>(SessionDisposed);
+			_session.Disposed += SessionDisposed;
 			// Starts at the logout state with level 0 and an empty password, so AuthorizedAt
 			// always has an operation to check. It needs no device query and signals initialized
 			// at once.
@@ -190,7 +190,7 @@ namespace Obtanix.Xcp
 
 		private void SessionDisposed(ISession session)
 		{
-			_session.Disposed -= new Action<ISession>(SessionDisposed);
+			_session.Disposed -= SessionDisposed;
 			_lastLoginOperation = null;
 			_loginOutFailed = null;
 			_loginOutSucceeded = null;

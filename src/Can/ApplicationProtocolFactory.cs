@@ -99,14 +99,12 @@ namespace Obtanix.Xcp.Can
             // security object.
             if (session.SidDocument.SupportsSecurity && session.Security == null)
             {
-                ISecurity security = null;
                 if (session.SidDocument.SecurityDescriptor.SecurityLevels == null)
                 {
                     throw new Exception("The SID file is missing expected security information. Please verify that the SID and security dll files are correct.");
                 }
                 // Requires a session of this library's Session type.
-                security = new PasswordSecurity((Session)session);
-                return security;
+                return new PasswordSecurity((Session)session);
             }
             return null;
         }
