@@ -104,7 +104,7 @@ namespace Obtanix.Xcp
             get
             {
                 // With Size 0 no element can be null, so an empty array always counts as valued.
-                return !System.Array.Exists(_values, valueIsNulled);
+                return !Array.Exists(_values, valueIsNulled);
             }
         }
 
@@ -142,7 +142,7 @@ namespace Obtanix.Xcp
             _writeFinished = null;
         }
 
-        private void AbortOperation(Xcp.Operation.XcpOperation operation)
+        private void AbortOperation(XcpOperation operation)
         {
             // With no session, or a disconnected one, there is nothing to abort on the connection.
             if (operation == null || _session == null)
@@ -180,7 +180,7 @@ namespace Obtanix.Xcp
             WriteValues(beginIndex, newValues, writeFinished, priority);
         }
 
-        private void WriteOperationFinished(Xcp.Operation.XcpOperation writeOperation)
+        private void WriteOperationFinished(XcpOperation writeOperation)
         {
             // A completion that arrives after AbortWriteRequest finds the field null and is
             // ignored.
@@ -316,7 +316,7 @@ namespace Obtanix.Xcp
             get { return _readOperation != null; }
         }
 
-        private void ReadOperationFinished(Xcp.Operation.XcpOperation readOperation)
+        private void ReadOperationFinished(XcpOperation readOperation)
         {
             if (_readOperation == null)
                 return;

@@ -71,7 +71,7 @@ namespace Obtanix.Xcp
         }
 
         // Called when the device operation has finished.
-        private void ReadValueFinished(Xcp.Operation.XcpOperation readOperation)
+        private void ReadValueFinished(XcpOperation readOperation)
         {
             // Some times, user requests changes the device comes back too late
             // and user has to make a second request pay for the late reply 
@@ -110,7 +110,7 @@ namespace Obtanix.Xcp
             _writeOperation = null;
         }
 
-        private void XcpWriteFinished(Xcp.Operation.XcpOperation writeOperation)
+        private void XcpWriteFinished(XcpOperation writeOperation)
         {
             // Some times, user requests changes the device comes back too late
             // and user has to make a second request pay for the late reply 
@@ -124,7 +124,7 @@ namespace Obtanix.Xcp
             WriteOperationFinished(writeOperation.DidSucceed, ((WriteValue)writeOperation).Value);
         }
 
-        private void AbortOperation(Xcp.Operation.XcpOperation operation)
+        private void AbortOperation(XcpOperation operation)
         {
             if (operation == null)
                 return;

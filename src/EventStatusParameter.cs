@@ -20,22 +20,22 @@ namespace Obtanix.Xcp
 		private int _eventCount;
 		private ReadValue _readOperation;
 		private WriteValue _writeOperation;
-		private Obtanix.Sid.Descriptors.EventStatusDescriptor.CommandDescriptor _executingCommand;
+		private EventStatusDescriptor.CommandDescriptor _executingCommand;
 		/// <summary>
 		/// Signed 32-bit type used to write the event id into the selector before a selected-event
 		/// command.
 		/// </summary>
-		private Obtanix.Sid.Descriptors.IntegerDescriptor _int32Descriptor = new Obtanix.Sid.Descriptors.IntegerDescriptor(32, true);
+		private IntegerDescriptor _int32Descriptor = new IntegerDescriptor(32, true);
 		/// <summary>
 		/// Layout of the state block: a signed 32-bit change counter followed by a signed 16-bit
 		/// event count.
 		/// </summary>
-		private Obtanix.Sid.Descriptors.StructureDescriptor _eventStateStructure = new Obtanix.Sid.Descriptors.StructureDescriptor(new Obtanix.Sid.Descriptors.IDataTypeDescriptor[] {
-			new Obtanix.Sid.Descriptors.IntegerDescriptor(32, true),
-			new Obtanix.Sid.Descriptors.IntegerDescriptor(16, true)
+		private StructureDescriptor _eventStateStructure = new StructureDescriptor(new IDataTypeDescriptor[] {
+			new IntegerDescriptor(32, true),
+			new IntegerDescriptor(16, true)
 		});
 
-		public EventStatusParameter(Session session, Obtanix.Sid.Descriptors.EventStatusDescriptor descriptor)
+		public EventStatusParameter(Session session, EventStatusDescriptor descriptor)
 			: base(session, descriptor)
 		{
 		}
@@ -69,7 +69,7 @@ namespace Obtanix.Xcp
 		/// command first writes the event id to the selector address and then sends the command
 		/// once that write succeeds.
 		/// </summary>
-		protected override void Command(Obtanix.Sid.Descriptors.EventStatusDescriptor.CommandDescriptor command, int eventId)
+		protected override void Command(EventStatusDescriptor.CommandDescriptor command, int eventId)
 		{
 			if (!Descriptor.IsSelectionSupported)
 			{
@@ -107,7 +107,7 @@ namespace Obtanix.Xcp
 			}
 		}
 
-		protected override void BeginCommand(Obtanix.Sid.Descriptors.EventStatusDescriptor.CommandDescriptor command)
+		protected override void BeginCommand(EventStatusDescriptor.CommandDescriptor command)
 		{
 			_writeOperation = new WriteValue(Descriptor.CommandCommunicationProperties.XcpAddress.Value, Connection.IsLittleEndian, Connection.MaximumBlockSize, Connection.MinimumBlockSeperationTime, command.InvokeValue, command.DataTypeDescriptor, CommandFinished);
 			Connection.Execute(_writeOperation);
@@ -229,7 +229,7 @@ namespace Obtanix.Xcp
 		private ArrayDescriptor CreateStructureArrayDescriptor()
 		{
 			System.Collections.Generic.List<IDataTypeDescriptor> structureElements = new System.Collections.Generic.List<IDataTypeDescriptor>();
-			foreach (Obtanix.Sid.Descriptors.EventStatusDescriptor.AttributeDescriptor attribute in Descriptor.Attributes)
+			foreach (EventStatusDescriptor.AttributeDescriptor attribute in Descriptor.Attributes)
 			{
 				if (!attribute.IsConstant)
 				{

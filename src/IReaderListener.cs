@@ -14,7 +14,7 @@ namespace Obtanix.Xcp
 
         void AcceptEventPacket(EventCode eventCode, DataStream eventData);
 
-        void AcceptServiceRequestPacket(byte serviceReqCode, Utility.DataStream serviceReqData);
+        void AcceptServiceRequestPacket(byte serviceReqCode, DataStream serviceReqData);
 
         void DiagnosticEventOccurred(string message);
     }

@@ -59,12 +59,12 @@ namespace Obtanix.Xcp.Command
 
         public bool SupportsProgramming
         {
-            get { return _resource.HasFlag(global::Obtanix.Xcp.Command.Resource.Pgm); }
+            get { return _resource.HasFlag(Resource.Pgm); }
         }
 
         public bool SupportsCalibration
         {
-            get { return _resource.HasFlag(global::Obtanix.Xcp.Command.Resource.CalPag); }
+            get { return _resource.HasFlag(Resource.CalPag); }
         }
 
         public bool SupportsBlockTransfer
