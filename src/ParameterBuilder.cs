@@ -49,7 +49,7 @@ namespace Obtanix.Xcp
 			throw new System.NotImplementedException();
 		}
 
-		public StructureParameter StructureParameter( StructureParameterDescriptor descriptor, ISession _session, IParameterDocument paramDocument )
+		public StructureParameter StructureParameter( StructureParameterDescriptor descriptor, ISession session, IParameterDocument paramDocument )
 		{
 			throw new System.NotImplementedException();
 		}

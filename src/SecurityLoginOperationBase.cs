@@ -40,13 +40,13 @@ namespace Obtanix.Xcp
 		/// Subclass interface to implement The error message when the get key calc method fails.
 		/// </summary>
 		/// <returns>A native specific error message when the key generation fails</returns>
-		protected abstract string GetErrorOnGetKeyFailure(Resource _unlockingResource);
+		protected abstract string GetErrorOnGetKeyFailure(Resource unlockingResource);
 
 		/// <summary>
 		/// Subclass interface to implement The error message when the unlock resource method fails.
 		/// </summary>
 		/// <returns>A native specific error message when the unlock method fails</returns>
-		protected abstract string GetErrorOnUnlockResourceFailure(Resource _unlockingResource);
+		protected abstract string GetErrorOnUnlockResourceFailure(Resource unlockingResource);
 
 		internal SecurityLoginOperationBase(Session session)
 		{

@@ -36,16 +36,16 @@ namespace Obtanix.Xcp
             return seedKeyLib.GetKey(resource, seed);
         }
 
-        protected override String GetErrorOnGetKeyFailure(Resource _unlockingResource)
+        protected override String GetErrorOnGetKeyFailure(Resource unlockingResource)
         {
             // The resource prints by its enum name, for example "CalPag".
-            return "Error unlocking XCP resource " + _unlockingResource + 
+            return "Error unlocking XCP resource " + unlockingResource + 
                 ".  Please verify that you are using the correct security library.";
         }
 
-        protected override string GetErrorOnUnlockResourceFailure(Resource _unlockingResource)
+        protected override string GetErrorOnUnlockResourceFailure(Resource unlockingResource)
         {
-            return "Error unlocking XCP resource " + _unlockingResource + ".  " +
+            return "Error unlocking XCP resource " + unlockingResource + ".  " +
                    "Please verify that you are using the correct security library.";
         }
     }
