@@ -34,7 +34,7 @@ namespace Obtanix.Xcp
 			SignalInitialized();
 		}
 
-		internal override void ReInitialize(Action<DataAccess.Security.ISecurity, bool> initialized, Action<string> initializationFailure)
+		internal override void ReInitialize(Action<ISecurity, bool> initialized, Action<string> initializationFailure)
 		{
 			SecurityInitialized += initialized;
 			SignalInitialized();
@@ -99,7 +99,7 @@ namespace Obtanix.Xcp
 			_lastLoginOperation.Login(LoginSucceeded, SignalLoginFailed);
 		}
 
-		public override void LogIn(DataAccess.Security.ISecurityLoginOperation securityLoginOperation, Action loginSucceeded, Action<string> loginFailed)
+		public override void LogIn(ISecurityLoginOperation securityLoginOperation, Action loginSucceeded, Action<string> loginFailed)
 		{
 			// When the session cannot take a security change, the call returns without calling
 			// either callback.

@@ -356,7 +356,7 @@ namespace Obtanix.Xcp
 		/// Handles the Reconnecting event of the session.
 		/// </summary>
 		/// <param name="session">The session that is reconnecting.</param>
-		private void SessionReconnecting(DataAccess.ISession session)
+		private void SessionReconnecting(ISession session)
 		{
 			// After a reconnect the device state is unknown, so initialization has to run again.
 			// The cached status is kept.

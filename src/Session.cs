@@ -272,7 +272,7 @@ namespace Obtanix.Xcp
 
         public bool SupportsSaveValues
         {
-            get { return _sidDocument!=null && _sidDocument.NonVolatileProtocol != Sid.NonVolatileProtocolType.None; }            
+            get { return _sidDocument!=null && _sidDocument.NonVolatileProtocol != NonVolatileProtocolType.None; }            
         }
 
         public bool SupportsShutdown
